@@ -53,10 +53,10 @@ namespace TorreRa
                 }
                 catch (Exception ex)
                 {
+                    // 出错的请求断开连接，服务继续运行
                     Console.WriteLine("请求处理异常: " + ex.Message);
-                    context.Response.StatusCode = 500;
+                    context.Response.Abort();
                 }
-                context.Response.Close();
             }
         }
 
@@ -87,6 +87,7 @@ namespace TorreRa
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 }
             }
+            context.Response.Close();
         }
     }
 }
