@@ -149,6 +149,28 @@ static inline char *photo_base64(const char *card)
     return text;
 }
 
+/* ec.json without trailing white space (free it), or NULL when nobody is at the terminal. */
+static inline char *read_ec(void)
+{
+    char *person = read_file("ec.json", NULL);
+    for (size_t n = person == NULL ? 0 : strlen(person); n > 0 && strchr(" \t\r\n", person[n - 1]) != NULL; n--)
+        person[n - 1] = '\0';
+    return person;
+}
+
+#define NO_EC "{\"code\":-1,\"message\":\"未获取到医保电子凭证或人脸信息\"}"
+
+/* The platform's reply to ec.query: the person in ec.json, or code -1 without one. */
+static inline void ec_reply(char *out, size_t cap)
+{
+    char *person = read_ec();
+    if (person == NULL)
+        copy_out(out, NO_EC, cap);
+    else
+        snprintf(out, cap, "{\"code\":0,\"message\":\"成功\",\"data\":%s}", person);
+    free(person);
+}
+
 /* The local time in the given strftime format. */
 static inline void now(const char *format, char *out, size_t cap)
 {

@@ -166,6 +166,8 @@ namespace TorreRa
             {
                 // 江苏医保社保卡处理
                 string operation = param_a.Length > 1 ? param_a[1] : "readcard";
+                // readcard_pin 本身含有下划线
+                if (param_a.Length > 2 && param_a[2].Equals("pin")) operation += "_pin";
 
                 // 检查是否为5位数字（业务类型代码）
                 if (param_a.Length > 1 && IsBusinessCode(param_a[1]))
@@ -387,13 +389,13 @@ namespace TorreRa
                 // 提取江苏医保字段并转换为标准格式
                 string cardNumber = jiangsuData["cardNumber"]?.ToString() ?? "";
                 string name = jiangsuData["name"]?.ToString() ?? "";
-                string idCard = jiangsuData["idNumber"]?.ToString() ?? "";
+                string idCard = jiangsuData["socialSecurityNumber"]?.ToString() ?? "";
                 string sex = jiangsuData["sex"]?.ToString() ?? "";
                 string nation = jiangsuData["nation"]?.ToString() ?? "";
                 string birthday = jiangsuData["birthday"]?.ToString() ?? "";
                 string address = jiangsuData["address"]?.ToString() ?? "";
                 string issueDate = jiangsuData["issueDate"]?.ToString() ?? "";
-                string validDate = jiangsuData["validDate"]?.ToString() ?? "";
+                string validDate = jiangsuData["expireDate"]?.ToString() ?? "";
                 string department = jiangsuData["department"]?.ToString() ?? "";
                 string photo = jiangsuData["photo"]?.ToString() ?? "";
                 string description = ""; // 江苏医保没有描述字段，留空
