@@ -1511,29 +1511,8 @@ namespace TorreRa
                             result["originalType"] = "jiangsu_ec";
                             result["timestamp"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                             
-                            // 构建内部数据结构
-                            var patientInfo = new
-                            {
-                                cardNo = dataToken["idNo"]?.ToString() ?? "",        // 身份证号码
-                                name = dataToken["userName"]?.ToString() ?? "",      // 姓名
-                                idType = dataToken["idType"]?.ToString() ?? "",      // 证件类型
-                                ecToken = dataToken["ecToken"]?.ToString() ?? "",    // 电子凭证标识
-                                cardId = dataToken["insuOrg"]?.ToString() ?? "",     // 参保地
-                                insuredId = dataToken["ecIndexNo"]?.ToString() ?? "", // 电子凭证索引号
-                                sex = dataToken["gender"]?.ToString() ?? "",        // 性别
-                                birthday = dataToken["birthday"]?.ToString() ?? "", // 生日
-                                nation = dataToken["nationality"]?.ToString() ?? "", // 民族
-                                email = dataToken["email"]?.ToString() ?? "",       // 邮箱号
-                                extra = dataToken["extra"]?.ToString() ?? ""        // 验签
-                            };
-                            
                             // 构建医保系统期望的格式
-                            var innerData = new
-                            {
-                                resultcode = 0,
-                                data = patientInfo,
-                                resultmsg = "交易成功"
-                            };
+                            var innerData = BuildEcResult(dataToken);
                             
                             // data and readCardResult both carry the same serialized string in the
                             // form {resultcode:0,data,resultmsg}. Missing fields in the reply
@@ -1611,6 +1590,39 @@ namespace TorreRa
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// 把医保平台返回的电子凭证人员数据转换为医保系统期望的 {resultcode,data,resultmsg} 格式
+        /// </summary>
+        /// <param name="dataToken">平台返回的data</param>
+        /// <returns>转换结果</returns>
+        internal static object BuildEcResult(JToken dataToken)
+        {
+            // 构建内部数据结构
+            var patientInfo = new
+            {
+                cardNo = dataToken["idNo"]?.ToString() ?? "",        // 身份证号码
+                name = dataToken["userName"]?.ToString() ?? "",      // 姓名
+                idType = dataToken["idType"]?.ToString() ?? "",      // 证件类型
+                ecToken = dataToken["ecToken"]?.ToString() ?? "",    // 电子凭证标识
+                cardId = dataToken["insuOrg"]?.ToString() ?? "",     // 参保地
+                insuredId = dataToken["ecIndexNo"]?.ToString() ?? "", // 电子凭证索引号
+                sex = dataToken["gender"]?.ToString() ?? "",        // 性别
+                birthday = dataToken["birthday"]?.ToString() ?? "", // 生日
+                nation = dataToken["nationality"]?.ToString() ?? "", // 民族
+                email = dataToken["email"]?.ToString() ?? "",       // 邮箱号
+                extra = dataToken["extra"]?.ToString() ?? ""        // 验签
+            };
+
+            // 构建医保系统期望的格式
+            var innerData = new
+            {
+                resultcode = 0,
+                data = patientInfo,
+                resultmsg = "交易成功"
+            };
+            return innerData;
         }
 
         /// <summary>

@@ -36,25 +36,8 @@ namespace TorreRa
         /// <returns>读取结果</returns>
         public static JObject ReadQrCode(string businessType)
         {
-            return Query(businessType, "qrcode", person => JsonConvert.SerializeObject(new
-            {
-                resultcode = 0,
-                data = new
-                {
-                    cardNo = person["idNo"]?.ToString() ?? "",        // 身份证号码
-                    name = person["userName"]?.ToString() ?? "",      // 姓名
-                    idType = person["idType"]?.ToString() ?? "",      // 证件类型
-                    ecToken = person["ecToken"]?.ToString() ?? "",    // 电子凭证标识
-                    cardId = person["insuOrg"]?.ToString() ?? "",     // 参保地
-                    insuredId = person["ecIndexNo"]?.ToString() ?? "", // 电子凭证索引号
-                    sex = person["gender"]?.ToString() ?? "",         // 性别
-                    birthday = person["birthday"]?.ToString() ?? "",  // 生日
-                    nation = person["nationality"]?.ToString() ?? "", // 民族
-                    email = person["email"]?.ToString() ?? "",        // 邮箱号
-                    extra = person["extra"]?.ToString() ?? ""         // 验签
-                },
-                resultmsg = "交易成功"
-            }));
+            // 与江苏医保电子凭证解码相同的转换
+            return Query(businessType, "qrcode", person => JsonConvert.SerializeObject(JiangSuSocialCardBusiness.BuildEcResult(person)));
         }
 
         /// <summary>
