@@ -79,7 +79,7 @@ int GetPersonInfo(const char *pInData, char *pOutData)
 {
     static const char *keys[] = { "idCode", "name", "sex", "nation", "birthday", "address",
                                   "startDate", "endDate" };
-    char mediaType[64], value[1024];
+    char mediaType[64];
     copy_out(pOutData, "", 8192);
     if (!initialized)
         return -1;
@@ -90,12 +90,8 @@ int GetPersonInfo(const char *pInData, char *pOutData)
     if (text == NULL)
         return NO_CARD;
     if (strcmp(mediaType, "idcard") == 0) {
-        for (size_t i = 0; i < sizeof keys / sizeof keys[0]; i++) {
-            kv_get(text, keys[i], value, sizeof value);
-            if (i > 0)
-                strcat(pOutData, "|");
-            strncat(pOutData, value, 8192 - strlen(pOutData) - 2);
-        }
+        join_fields(text, keys, sizeof keys / sizeof keys[0], pOutData, 8192);
+        pOutData[strlen(pOutData) - 1] = '\0';   /* no '|' after endDate */
     } else {
         copy_out(pOutData, text, 8192);
     }

@@ -35,7 +35,6 @@ int ReadSFZ(char *pOutBuff, int nOutBuffLen, char *pSignBuff, int nSignBuffLen)
 {
     static const char *keys[] = { "idCode", "name", "sex", "nation", "birthday", "address",
                                   "department", "startDate", "endDate" };
-    char value[1024];
     copy_out(pSignBuff, "", nSignBuffLen);
     if (url[0] == '\0') {
         copy_out(pOutBuff, "读卡器未初始化", nOutBuffLen);
@@ -50,11 +49,7 @@ int ReadSFZ(char *pOutBuff, int nOutBuffLen, char *pSignBuff, int nSignBuffLen)
     size_t cap = 16384 + (photo == NULL ? 0 : strlen(photo));
     char *out = malloc(cap);
     out[0] = '\0';
-    for (size_t i = 0; i < sizeof keys / sizeof keys[0]; i++) {
-        kv_get(card, keys[i], value, sizeof value);
-        strcat(out, value);
-        strcat(out, "|");
-    }
+    join_fields(card, keys, sizeof keys / sizeof keys[0], out, cap);
     strcat(out, photo == NULL ? "" : photo);
     copy_out(pOutBuff, out, nOutBuffLen);
     free(out);

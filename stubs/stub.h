@@ -134,13 +134,30 @@ static inline void base64(const unsigned char *in, long len, char *out)
     out[o] = '\0';
 }
 
+/* The values of `keys` in key=value lines, each followed by '|', appended to out. */
+static inline void join_fields(const char *text, const char **keys, size_t count, char *out, size_t cap)
+{
+    char value[1024];
+    for (size_t i = 0; i < count; i++) {
+        kv_get(text, keys[i], value, sizeof value);
+        strncat(out, value, cap - strlen(out) - 1);
+        strncat(out, "|", cap - strlen(out) - 1);
+    }
+}
+
+/* The bytes of the photo named by idcard.txt's photo= line (free them); NULL without one. */
+static inline unsigned char *photo_bytes(const char *card, long *len)
+{
+    char path[1024];
+    kv_get(card, "photo", path, sizeof path);
+    return path[0] == '\0' ? NULL : (unsigned char *)read_file(path, len);
+}
+
 /* The photo named by idcard.txt's photo= line, base64-encoded (free it); NULL without one. */
 static inline char *photo_base64(const char *card)
 {
-    char path[1024];
     long len;
-    kv_get(card, "photo", path, sizeof path);
-    unsigned char *bytes = path[0] == '\0' ? NULL : (unsigned char *)read_file(path, &len);
+    unsigned char *bytes = photo_bytes(card, &len);
     if (bytes == NULL)
         return NULL;
     char *text = malloc(4 * ((len + 2) / 3) + 1);

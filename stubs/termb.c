@@ -87,12 +87,8 @@ FIELD(GetCertType, "certType", unsigned char)
 /* The photo's bytes, at most *pLen of them; *pLen becomes the count. */
 int GetJpgData(unsigned char *pData, int *pLen)
 {
-    char path[1024];
     long size;
-    if (card == NULL)
-        return 0;
-    kv_get(card, "photo", path, sizeof path);
-    char *bytes = path[0] == '\0' ? NULL : read_file(path, &size);
+    unsigned char *bytes = card == NULL ? NULL : photo_bytes(card, &size);
     if (bytes == NULL)
         return 0;
     if (size > *pLen)
