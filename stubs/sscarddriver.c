@@ -5,8 +5,9 @@
  */
 #include "stub.h"
 
-/* cardType 1-4: contact, contactless, or automatic search with either first. */
-long iReadCardBas(int cardType, char *pOutInfo)
+/* cardType 1-4: contact, contactless, or automatic search with either first. The driver's LONG
+   return is 32 bits, as on Windows. */
+int iReadCardBas(int cardType, char *pOutInfo)
 {
     if (cardType < 1 || cardType > 4) {
         copy_out(pOutInfo, "卡操作方式错误", 1024);

@@ -97,7 +97,7 @@ namespace TorreRa
         /// <param name="pOutInfo">输出数据：数据格式 "中心编码|社会保障号码|卡号|卡识别码|姓名|卡复位信息|规范版本号|发卡日期YYYYMMDD|失效日期YYYYMMDD|终端机编号|终端设备类型|省内个人编号"</param>
         /// <returns>返回操作成功与失败，LONG类型返回码 0-成功</returns>
         [DllImport("SSCardDriver.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        private static extern long iReadCardBas(int cardType, StringBuilder pOutInfo);
+        private static extern int iReadCardBas(int cardType, StringBuilder pOutInfo);
 
         #endregion
 
@@ -137,8 +137,7 @@ namespace TorreRa
                 // 使用iReadCardBas方法读取社保卡
                 var outInfo = new StringBuilder(1024);
                 
-                // The return type is declared long to match the driver's LONG return. It is cast
-                // to int below before error codes are added.
+                // The driver's LONG return is 32 bits, so it is declared int.
                 var ret = iReadCardBas(cardType, outInfo);
 
                 if (ret == 0)
