@@ -44,18 +44,21 @@ namespace TorreRa
                 param_z = param_a[0];
             }
 
+            // 业务类型（第二段），未指定时默认01101（门诊挂号），与江苏医保电子凭证、刷脸一致
+            string ecBusinessType = param_a.Length > 1 ? param_a[1] : "01101";
+
             // 路由到相应的读卡器
             if (param_z.Equals("qrcode"))
             {
-                jobj = NationalEcBusiness.ReadQrCode(param_a[1]);
+                jobj = NationalEcBusiness.ReadQrCode(ecBusinessType);
             }
             else if (param_z.Equals("qrcode2"))
             {
-                jobj = NationalEcBusiness.ReadQrCode2(param_a[1]);
+                jobj = NationalEcBusiness.ReadQrCode2(ecBusinessType);
             }
             else if (param_z.Equals("face"))
             {
-                jobj = NationalEcBusiness.ReadFace(param_a[1]);
+                jobj = NationalEcBusiness.ReadFace(ecBusinessType);
             }
             else if (param_z.Equals("sicard"))
             {
@@ -67,7 +70,7 @@ namespace TorreRa
             }
             else if (param_z.Equals("idcard2"))
             {
-                jobj = NationalEcBusiness.ReadIdCard(param_a[1]);
+                jobj = NationalEcBusiness.ReadIdCard(ecBusinessType);
             }
             else if (param_z.Equals("huashi"))
             {

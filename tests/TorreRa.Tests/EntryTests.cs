@@ -134,6 +134,17 @@ namespace TorreRa.Tests
             Assert.Equal(200, (int)Get("api/entry?param=" + param)["code"]);
         }
 
+        [Theory]
+        [InlineData("qrcode")]
+        [InlineData("qrcode2")]
+        [InlineData("face")]
+        [InlineData("idcard2")]
+        public void WithoutBusinessTypeTheTerminalReadsForOutpatientRegistration(string param)
+        {
+            PutEcCertificate();
+            Assert.Equal(200, (int)Get("api/entry?param=" + param)["code"]);
+        }
+
         [Fact]
         public void UnknownReadTypeListsTheAllowedTypes()
         {
