@@ -1309,6 +1309,12 @@ namespace TorreRa
                 
                 var emptyTest = TestSingleConfig(emptyConfig, "空配置");
                 testResults["emptyConfig"] = emptyTest;
+
+                // 测试时动态库已按各测试配置初始化，测试后按当前配置重新初始化
+                if (isInitialized)
+                {
+                    isInitialized = Init(currentConfig.ToJson(), new StringBuilder(2048)) == 0;
+                }
                 
                 result["success"] = true;
                 result["code"] = 200;

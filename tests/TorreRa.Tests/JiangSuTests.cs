@@ -199,9 +199,11 @@ namespace TorreRa.Tests
         [Fact]
         public void TestConfigRefusesOnlyTheEmptyConfiguration()
         {
+            Init();
             var tests = Get("api/jiangsu/testconfig")["tests"];
             Assert.Equal(-1, (int)tests["emptyConfig"]["errorCode"]);
             Assert.All(new[] { "originalConfig", "hsmConfig", "invalidConfig" }, name => Assert.Equal(0, (int)tests[name]["errorCode"]));
+            Assert.Equal(200, (int)Get("api/jiangsu/readcard")["code"]);
         }
 
         [Fact]
