@@ -1007,7 +1007,8 @@ namespace TorreRa
                     ["configDetails"] = currentConfig?.ToJson() ?? "未配置"
                 };
                 
-                // 3. 尝试使用不同的CARD_PASSTYPE进行测试
+                // 3. 尝试使用不同的CARD_PASSTYPE进行测试（测试后恢复诊断前的配置）
+                var savedConfig = isInitialized ? currentConfig : null;
                 var cardTests = new JObject();
                 
                 // 3.1 尝试CARD_PASSTYPE=2（不需要PIN验证）
@@ -1016,8 +1017,8 @@ namespace TorreRa
                     var testConfig2 = new JiangSuConfig();
                     testConfig2.CARD_PASSTYPE = "2";
                     
-                    // Each test calls the real Initialize, so the shared static state is left
-                    // holding whichever test configuration ran last (CARD_PASSTYPE=1).
+                    // Each test calls the real Initialize; a configuration initialized before
+                    // the diagnosis is initialized again after both tests.
                     var initResult2 = Initialize(testConfig2);
                     // autoInit is false, so when the preceding Initialize failed this read returns
                     // code 1002 rather than reading the card.
@@ -1065,6 +1066,10 @@ namespace TorreRa
                 }
                 
                 diagnostics["cardTests"] = cardTests;
+                if (savedConfig != null)
+                {
+                    Initialize(savedConfig);
+                }
                 
                 // 4. 分析结果
                 var analysis = new JObject();
