@@ -146,9 +146,9 @@ namespace TorreRa
         {
             if (!initialized)
             {
-                // A read on an uninitialized reader always falls back to USB port 1 (1001),
-                // whatever port was used before Close or before an exception cleared the flag.
-                JObject initResult = Initialize(1001); // 使用默认USB端口1
+                // A read on an uninitialized reader reopens the port last given to Initialize
+                // (USB port 1, 1001, before any), also after Close or an exception cleared the flag.
+                JObject initResult = Initialize(currentPort); // 使用上次的端口，默认USB端口1
                 // Initialize always adds "code" as an int, so this cast does not fail. A failed
                 // init result is returned as is, with its errorCode, instead of a read result.
                 if ((int)initResult["code"] != 200)
@@ -221,6 +221,10 @@ namespace TorreRa
                             {
                                 idCardInfo["photoFormat"] = "JPEG";
                             }
+                            else if (photoBase64.StartsWith("iVBORw0KGgo"))
+                            {
+                                idCardInfo["photoFormat"] = "PNG";
+                            }
                             else if (photoBase64.StartsWith("Qk") || photoBase64.StartsWith("BM"))
                             {
                                 idCardInfo["photoFormat"] = "BMP";
@@ -255,8 +259,7 @@ namespace TorreRa
                 // 如果启用自动关闭，在返回结果前关闭连接
                 if (autoClose)
                 {
-                    // Close clears the initialized flag, so the next read with autoClose reopens
-                    // on port 1001.
+                    // Close clears the initialized flag, so the next read reopens the same port.
                     Close();
                     result.Add("autoClose", true);
                     result.Add("closeMessage", "读卡完成后已自动关闭连接");
@@ -383,7 +386,7 @@ namespace TorreRa
             if (!string.IsNullOrEmpty(photoBase64))
             {
                 // 检测照片格式
-                if (photoBase64.StartsWith("/9j/") || photoBase64.StartsWith("iVBORw0KGgo"))
+                if (photoBase64.StartsWith("/9j/"))
                 {
                     info.Add("photoFormat", "JPEG");
                 }

@@ -15,15 +15,25 @@ namespace TorreRa.Tests
         [Fact]
         public void InitOpensUsbPortsAndRefusesOthers()
         {
-            var ok = Post("readcard/huashi/init", new { port = 1001 });
-            Assert.Equal(200, (int)ok["code"]);
-            Assert.Contains("USB1", (string)ok["message"]);
-
             var refused = Send(HttpMethod.Post, "readcard/huashi/init", new { port = 3000 });
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             var result = Read(refused);
             Assert.Equal(1001, (int)result["code"]);
             Assert.Equal(2, (int)result["errorCode"]);
+
+            var ok = Post("readcard/huashi/init", new { port = 1001 });
+            Assert.Equal(200, (int)ok["code"]);
+            Assert.Contains("USB1", (string)ok["message"]);
+        }
+
+        [Fact]
+        public void ReadAfterCloseReopensTheInitialisedPort()
+        {
+            PutIdCard();
+            Assert.Equal(200, (int)Post("readcard/huashi/init", new { port = 2 })["code"]);
+            Assert.Equal(200, (int)Post("readcard/huashi/readcard", new { autoClose = true })["code"]);
+            Assert.Equal(200, (int)Post("readcard/huashi/readcard", new { autoClose = true })["code"]);
+            Assert.Equal("COM2", (string)Get("readcard/huashi/status")["portDescription"]);
         }
 
         [Fact]
