@@ -217,7 +217,7 @@ namespace TorreRa
                             idCardInfo["hasPhoto"] = true;
 
                             // 检测照片格式
-                            if (photoBase64.StartsWith("/9j/") || photoBase64.StartsWith("iVBORw0KGgo"))
+                            if (photoBase64.StartsWith("/9j/"))
                             {
                                 idCardInfo["photoFormat"] = "JPEG";
                             }
@@ -287,7 +287,7 @@ namespace TorreRa
             // Same lazy init as ReadIdCard: a failed init result is returned unchanged.
             if (!initialized)
             {
-                JObject initResult = Initialize(1001); // 使用默认USB端口1
+                JObject initResult = Initialize(currentPort); // 使用上次的端口，默认USB端口1
                 if ((int)initResult["code"] != 200)
                 {
                     return initResult;
@@ -389,6 +389,10 @@ namespace TorreRa
                 if (photoBase64.StartsWith("/9j/"))
                 {
                     info.Add("photoFormat", "JPEG");
+                }
+                else if (photoBase64.StartsWith("iVBORw0KGgo"))
+                {
+                    info.Add("photoFormat", "PNG");
                 }
                 else if (photoBase64.StartsWith("Qk") || photoBase64.StartsWith("BM"))
                 {
@@ -751,9 +755,9 @@ namespace TorreRa
             {
                 if (!initialized)
                 {
-                    // Asking for the status also opens the reader on port 1001 when it is not yet
-                    // initialized.
-                    JObject initResult = Initialize(1001);
+                    // Asking for the status also opens the reader on the port last given to
+                    // Initialize (1001 before any) when it is not yet initialized.
+                    JObject initResult = Initialize(currentPort);
                     if ((int)initResult["code"] != 200)
                     {
                         result.Add("code", 1001);
