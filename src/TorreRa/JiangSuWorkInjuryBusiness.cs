@@ -304,8 +304,8 @@ namespace TorreRa
                 // 自动处理签到逻辑：除9001(签到)、9002(签退)外，其他交易需要先签到
                 if (transactionCode != "9001" && transactionCode != "9002")
                 {
-                    // 检查当前是否已签到
-                    string currentSignNo = null;
+                    // 检查当前是否已签到：参数中的sign_no优先，否则用已保存的签到流水号
+                    string currentSignNo = JiangSuWorkInjuryBusiness.currentSignNo;
                     
                     // 安全地访问sign_no参数
                     if (businessParams is JObject jObjectParams && jObjectParams["sign_no"] != null)
@@ -1039,8 +1039,8 @@ namespace TorreRa
                         prescriptions = currentBatch
                     };
 
-                    // The parameters are an anonymous object with no sign_no property. Each batch
-                    // therefore triggers its own sign-in inside ProcessWorkInjuryTransaction.
+                    // The parameters are an anonymous object with no sign_no property, so each
+                    // batch uses the stored sign-in, signing in first only when there is none.
                     var batchResult = ProcessWorkInjuryTransaction("UploadPrescription", uploadParams);
                     
                     if ((bool)batchResult["success"])
