@@ -647,7 +647,7 @@ namespace TorreRa
                                 if (initResult != null)
                                 {
                                     // 保留已有的Controller调试信息
-                                    PreserveDebugInfo(result, initResult);
+                                    PreserveDebugInfo(initResult, result);
                                     result = initResult;
                                     result["debug_controller_step"] = "初始化操作完成";
                                     result["request_parameters"] = request;
@@ -681,7 +681,7 @@ namespace TorreRa
                         if (transactionResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, transactionResult);
+                            PreserveDebugInfo(transactionResult, result);
                             result = transactionResult;
                             result["debug_controller_step"] = "交易操作完成";
                             result["request_parameters"] = request;
@@ -694,7 +694,7 @@ namespace TorreRa
                         if (healthResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, healthResult);
+                            PreserveDebugInfo(healthResult, result);
                             result = healthResult;
                             result["debug_controller_step"] = "健康检查完成";
                             result["request_parameters"] = request;
@@ -706,7 +706,7 @@ namespace TorreRa
                         if (statsResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, statsResult);
+                            PreserveDebugInfo(statsResult, result);
                             result = statsResult;
                             result["request_parameters"] = request;
                         }
@@ -717,7 +717,7 @@ namespace TorreRa
                         if (signInStatusResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, signInStatusResult);
+                            PreserveDebugInfo(signInStatusResult, result);
                             result = signInStatusResult;
                             result["request_parameters"] = request;
                         }
@@ -728,7 +728,7 @@ namespace TorreRa
                         if (batchUploadResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, batchUploadResult);
+                            PreserveDebugInfo(batchUploadResult, result);
                             result = batchUploadResult;
                             result["request_parameters"] = request;
                         }
@@ -739,7 +739,7 @@ namespace TorreRa
                         if (completeProcessResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, completeProcessResult);
+                            PreserveDebugInfo(completeProcessResult, result);
                             result = completeProcessResult;
                             result["request_parameters"] = request;
                         }
@@ -750,7 +750,7 @@ namespace TorreRa
                         if (retryResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, retryResult);
+                            PreserveDebugInfo(retryResult, result);
                             result = retryResult;
                             result["request_parameters"] = request;
                         }
@@ -761,7 +761,7 @@ namespace TorreRa
                         if (reverseResult != null)
                         {
                             // 保留已有的Controller调试信息
-                            PreserveDebugInfo(result, reverseResult);
+                            PreserveDebugInfo(reverseResult, result);
                             result = reverseResult;
                             result["request_parameters"] = request;
                         }
