@@ -30,55 +30,55 @@ namespace TorreRa
             }
 
             // 解析参数
-            string[] param_a = param.Split('_');
-            string param_z;
+            string[] segments = param.Split('_');
+            string readType;
 
             // 检查是否为江苏医保人脸参数 (jiangsu_face规则)
-            if (param_a.Length >= 2 && param_a[0].Equals("jiangsu") &&
-                (param_a[1].Equals("face") || param_a[1].Equals("qrcode")))
+            if (segments.Length >= 2 && segments[0].Equals("jiangsu") &&
+                (segments[1].Equals("face") || segments[1].Equals("qrcode")))
             {
-                param_z = param_a[0] + "_" + param_a[1];
+                readType = segments[0] + "_" + segments[1];
             }
             else
             {
-                param_z = param_a[0];
+                readType = segments[0];
             }
 
             // 业务类型（第二段），未指定时默认01101（门诊挂号），与江苏医保电子凭证、刷脸一致
-            string ecBusinessType = param_a.Length > 1 ? param_a[1] : "01101";
+            string ecBusinessType = segments.Length > 1 ? segments[1] : "01101";
 
             // 路由到相应的读卡器
-            if (param_z.Equals("qrcode"))
+            if (readType.Equals("qrcode"))
             {
                 jobj = NationalEcBusiness.ReadQrCode(ecBusinessType);
             }
-            else if (param_z.Equals("qrcode2"))
+            else if (readType.Equals("qrcode2"))
             {
                 jobj = NationalEcBusiness.ReadQrCode2(ecBusinessType);
             }
-            else if (param_z.Equals("face"))
+            else if (readType.Equals("face"))
             {
                 jobj = NationalEcBusiness.ReadFace(ecBusinessType);
             }
-            else if (param_z.Equals("sicard"))
+            else if (readType.Equals("sicard"))
             {
                 jobj = SsCardBusiness.ReadSiCard();
             }
-            else if (param_z.Equals("idcard"))
+            else if (readType.Equals("idcard"))
             {
                 jobj = SsCardBusiness.ReadIdCard();
             }
-            else if (param_z.Equals("idcard2"))
+            else if (readType.Equals("idcard2"))
             {
                 jobj = NationalEcBusiness.ReadIdCard(ecBusinessType);
             }
-            else if (param_z.Equals("huashi"))
+            else if (readType.Equals("huashi"))
             {
                 // 华视读卡器处理
-                string operation = param_a.Length > 1 ? param_a[1] : "readcard";
+                string operation = segments.Length > 1 ? segments[1] : "readcard";
 
                 // 检查是否为5位数字（业务类型代码）
-                if (param_a.Length > 1 && IsBusinessCode(param_a[1]))
+                if (segments.Length > 1 && IsBusinessCode(segments[1]))
                 {
                     // 如果第二段是业务类型代码，使用默认操作
                     operation = "readcard";
@@ -87,7 +87,7 @@ namespace TorreRa
                 if (operation.Equals("init"))
                 {
                     // 初始化操作
-                    int port = param_a.Length > 2 ? int.Parse(param_a[2]) : 1001;
+                    int port = segments.Length > 2 ? int.Parse(segments[2]) : 1001;
                     jobj = HuaShiIdCardBusiness.Initialize(port);
                 }
                 else if (operation.Equals("readcard"))
@@ -118,10 +118,10 @@ namespace TorreRa
                     jobj.Add("message", "华视读卡器操作【" + operation + "】错误！允许的操作为【init、readcard、continuous、status、close】");
                 }
             }
-            else if (param_z.Equals("jiangsu_face"))
+            else if (readType.Equals("jiangsu_face"))
             {
                 // 江苏医保刷脸认证处理
-                string businessType = param_a.Length > 2 ? param_a[2] : "01101";
+                string businessType = segments.Length > 2 ? segments[2] : "01101";
 
                 // 验证业务类型是否有效
                 if (!JiangSuSocialCardBusiness.IsValidBusinessType(businessType))
@@ -142,10 +142,10 @@ namespace TorreRa
                     jobj = ConvertJiangSuFaceAuthToStandardFormat(jobj);
                 }
             }
-            else if (param_z.Equals("jiangsu_qrcode"))
+            else if (readType.Equals("jiangsu_qrcode"))
             {
                 // 江苏医保电子凭证处理
-                string businessType = param_a.Length > 2 ? param_a[2] : "01101";
+                string businessType = segments.Length > 2 ? segments[2] : "01101";
 
                 // 验证业务类型是否有效
                 if (!JiangSuSocialCardBusiness.IsValidBusinessType(businessType))
@@ -165,15 +165,15 @@ namespace TorreRa
                     jobj = ConvertJiangSuElectronicCertificateToStandardFormat(jobj);
                 }
             }
-            else if (param_z.Equals("jiangsu"))
+            else if (readType.Equals("jiangsu"))
             {
                 // 江苏医保社保卡处理
-                string operation = param_a.Length > 1 ? param_a[1] : "readcard";
+                string operation = segments.Length > 1 ? segments[1] : "readcard";
                 // readcard_pin 本身含有下划线
-                if (param_a.Length > 2 && param_a[2].Equals("pin")) operation += "_pin";
+                if (segments.Length > 2 && segments[2].Equals("pin")) operation += "_pin";
 
                 // 检查是否为5位数字（业务类型代码）
-                if (param_a.Length > 1 && IsBusinessCode(param_a[1]))
+                if (segments.Length > 1 && IsBusinessCode(segments[1]))
                 {
                     // 如果第二段是业务类型代码，使用默认操作
                     operation = "readcard";
@@ -233,7 +233,7 @@ namespace TorreRa
                 else if (operation.Equals("qrcode") || operation.Equals("ec"))
                 {
                     // 江苏医保电子凭证（二维码）读取
-                    string businessType = param_a.Length > 2 ? param_a[2] : "01101";
+                    string businessType = segments.Length > 2 ? segments[2] : "01101";
 
                     // 验证业务类型是否有效
                     if (!JiangSuSocialCardBusiness.IsValidBusinessType(businessType))
@@ -263,7 +263,7 @@ namespace TorreRa
             else
             {
                 jobj.Add("code", 1001);
-                jobj.Add("message", "读卡类别【" + param_z + "】错误！允许的类别为【sicard、idcard、idcard2、qrcode、qrcode2、face、huashi、jiangsu、jiangsu_qrcode、jiangsu_face】");
+                jobj.Add("message", "读卡类别【" + readType + "】错误！允许的类别为【sicard、idcard、idcard2、qrcode、qrcode2、face、huashi、jiangsu、jiangsu_qrcode、jiangsu_face】");
             }
 
             return jobj;
