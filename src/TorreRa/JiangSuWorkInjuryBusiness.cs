@@ -305,14 +305,14 @@ namespace TorreRa
                 if (transactionCode != "9001" && transactionCode != "9002")
                 {
                     // 检查当前是否已签到：参数中的sign_no优先，否则用已保存的签到流水号
-                    string currentSignNo = JiangSuWorkInjuryBusiness.currentSignNo;
+                    string transactionSignNo = currentSignNo;
                     
                     // 安全地访问sign_no参数
                     if (businessParams is JObject jObjectParams && jObjectParams["sign_no"] != null)
                     {
                         // A JObject is checked by key. Anonymous or named objects are checked by
                         // reflection on a public property named exactly "sign_no".
-                        currentSignNo = jObjectParams["sign_no"].ToString();
+                        transactionSignNo = jObjectParams["sign_no"].ToString();
                     }
                     // 处理动态对象或具名类型
                     else if (businessParams != null)
@@ -320,11 +320,11 @@ namespace TorreRa
                         var signNoProperty = businessParams.GetType().GetProperty("sign_no");
                         if (signNoProperty != null)
                         {
-                            currentSignNo = signNoProperty.GetValue(businessParams)?.ToString();
+                            transactionSignNo = signNoProperty.GetValue(businessParams)?.ToString();
                         }
                     }
                     
-                    if (string.IsNullOrEmpty(currentSignNo))
+                    if (string.IsNullOrEmpty(transactionSignNo))
                     {
                         // 执行签到
                         var signInResult = ProcessWorkInjuryTransaction("SignIn", null);
