@@ -172,7 +172,7 @@ namespace TorreRa
                     // Driver error codes are negative, so failures map into a band below 3000. For
                     // example, -11 becomes 2989. The exception path uses 3001, which lies above
                     // any such value.
-                    result["code"] = 3000 + (int)ret;
+                    result["code"] = 3000 + ret;
                     result["message"] = $"江苏人社标准接口读卡失败，错误码: {ret}";
                     result["device"] = "江苏人社标准社保卡读卡器";
                     result["errorCode"] = ret;

@@ -184,7 +184,7 @@ namespace TorreRa.Tests
             Assert.Equal(1989, (int)Get("api/entry?param=jiangsu_readcard")["code"]);
             var standard = Get("api/jiangsu/standard");
             Assert.Equal(2989, (int)standard["code"]);
-            Assert.Equal(-11, (long)standard["errorCode"]);
+            Assert.Equal(-11, (int)standard["errorCode"]);
             Assert.Contains("社保卡", (string)standard["suggestion"]);
         }
 
