@@ -1036,10 +1036,8 @@ namespace TorreRa
                 string operatorId = request["operatorId"]?.ToString() ?? "";
                 string operatorName = request["operatorName"]?.ToString() ?? "";
 
-                var result = JiangSuWorkInjuryBusiness.ProcessWorkInjuryTransaction(
+                return JiangSuWorkInjuryBusiness.ProcessWorkInjuryTransaction(
                     transactionName, businessParams, identifyMode, qrCodeInfo, operatorId, operatorName);
-
-                return result;
             }
             catch (Exception ex)
             {
@@ -1075,8 +1073,7 @@ namespace TorreRa
                 string patientId = request["patientId"]?.ToString() ?? "";
                 string visitNo = request["visitNo"]?.ToString() ?? "";
 
-                var result = JiangSuWorkInjuryBusiness.BatchUploadPrescriptions(prescriptions, patientId, visitNo);
-                return result;
+                return JiangSuWorkInjuryBusiness.BatchUploadPrescriptions(prescriptions, patientId, visitNo);
             }
             catch (Exception ex)
             {
@@ -1100,8 +1097,7 @@ namespace TorreRa
                 object patientInfo = request["patientInfo"]?.ToObject<object>();
                 object[] feeDetails = request["feeDetails"]?.ToObject<object[]>();
 
-                var result = JiangSuWorkInjuryBusiness.CompleteWorkInjuryProcess(patientInfo, feeDetails);
-                return result;
+                return JiangSuWorkInjuryBusiness.CompleteWorkInjuryProcess(patientInfo, feeDetails);
             }
             catch (Exception ex)
             {
@@ -1138,8 +1134,7 @@ namespace TorreRa
                 int maxRetries = request["maxRetries"]?.ToObject<int>() ?? 3;
                 int baseDelayMs = request["baseDelayMs"]?.ToObject<int>() ?? 1000;
 
-                var result = JiangSuWorkInjuryBusiness.SmartRetryTransaction(transactionName, businessParams, maxRetries, baseDelayMs);
-                return result;
+                return JiangSuWorkInjuryBusiness.SmartRetryTransaction(transactionName, businessParams, maxRetries, baseDelayMs);
             }
             catch (Exception ex)
             {
@@ -1172,8 +1167,7 @@ namespace TorreRa
                     };
                 }
 
-                var result = JiangSuWorkInjuryBusiness.ReverseTransactionByRecord(originalMessageId);
-                return result;
+                return JiangSuWorkInjuryBusiness.ReverseTransactionByRecord(originalMessageId);
             }
             catch (Exception ex)
             {

@@ -1626,13 +1626,12 @@ namespace TorreRa
             };
 
             // 构建医保系统期望的格式
-            var innerData = new
+            return new
             {
                 resultcode = 0,
                 data = patientInfo,
                 resultmsg = "交易成功"
             };
-            return innerData;
         }
 
         /// <summary>
