@@ -482,7 +482,7 @@ namespace TorreRa
                 // The 32-byte buffer holds a code value. The returned len limits decoding, and
                 // trailing NULs are trimmed because the buffer may be padded.
                 byte[] data = new byte[32];
-                int len = 32;
+                int len = data.Length;
                 int result = 0;
 
                 switch (fieldName)
@@ -710,7 +710,7 @@ namespace TorreRa
                 byte[] bmpData = new byte[38862];
                 // len must be reset to the buffer size before each call, because the DLL
                 // overwrites it with the actual data length.
-                int bmpLen = 38862;
+                int bmpLen = bmpData.Length;
                 if (GetBMPData(bmpData, ref bmpLen) == 1 && bmpLen > 0)
                 {
                     // Names have only second precision, so two saves within the same second
@@ -725,7 +725,7 @@ namespace TorreRa
                 // 保存JPG格式照片
                 byte[] jpgData = new byte[38862];
                 // The JPG is written independently, so one format failing does not stop the other.
-                int jpgLen = 38862;
+                int jpgLen = jpgData.Length;
                 if (GetJpgData(jpgData, ref jpgLen) == 1 && jpgLen > 0)
                 {
                     string jpgPath = System.IO.Path.Combine(savePath, $"idcard_photo_{DateTime.Now:yyyyMMddHHmmss}.jpg");
